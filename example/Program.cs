@@ -26,7 +26,7 @@ foreach (SkinDef skin in new[] { badit, skins[0] })
     skin.Apply(model);
     Console.WriteLine($"After applying {skin.name}:");
     foreach (string boneName in Host.Bones)
-        Console.WriteLine($"  {boneName}: {Describe(model.GetComponentsInChildren<Transform>(true).First(bone => bone.name == boneName))}");
+        Console.WriteLine($"  {boneName}: {Describe(Host.Bone(model, boneName))}");
 }
 
 static string Describe(Transform bone)
@@ -71,6 +71,8 @@ public static class Host
         };
         return body;
     }
+
+    public static Transform Bone(GameObject root, string name) => root.GetComponentsInChildren<Transform>(true).First(bone => bone.name == name);
 
     public static GameObject Model(GameObject body) => body.GetComponent<ModelLocator>().modelTransform.gameObject;
 

@@ -94,7 +94,7 @@ public class BaditTests
                 ("clavicle.l", Y, Outside, new Vector3(0, 0.11f, 0.06f), 0.14f, 0.49f),
                 ("clavicle.r", Y, Outside, new Vector3(0, 0.11f, 0.06f), 0.14f, 0.49f)
             },
-            Host.Bones.Select(name => Bone(Model, name).gameObject.GetComponent<DynamicBoneCollider>()).Where(collider => collider)
+            Host.Bones.Select(name => Host.Bone(Model, name).gameObject.GetComponent<DynamicBoneCollider>()).Where(collider => collider)
                 .Select(collider => (collider.name, collider.m_Direction, collider.m_Bound, collider.m_Center, collider.m_Radius, collider.m_Height)));
 
         Skins[0].Apply(Model);
@@ -142,8 +142,8 @@ public class BaditTests
     public void AModelLackingBonesGetsTheRestAndAWarning()
     {
         GameObject model = Host.Model(Host.BuildBandit2Body());
-        GameObject.Destroy(Bone(model, "head").gameObject);
-        GameObject.Destroy(Bone(model, "thigh.l").gameObject);
+        GameObject.Destroy(Host.Bone(model, "head").gameObject);
+        GameObject.Destroy(Host.Bone(model, "thigh.l").gameObject);
 
         string output = Written(() => Skins[1].Apply(model));
 
@@ -152,8 +152,6 @@ public class BaditTests
         Assert.Equal("pelvis thigh.r", Settings(model, "skirtMaster").Item6);
         Assert.Equal(new[] { "skirtMaster", "tailMaster", "pelvis collider", "thigh.r collider" }, Hanging(model));
     }
-
-    private static Transform Bone(GameObject root, string name) => root.GetComponentsInChildren<Transform>(true).First(bone => bone.name == name);
 
     // What hangs on the model's bones: the objects under them, then the colliders on them.
     private static IEnumerable<string> Hanging(GameObject model)
@@ -165,8 +163,8 @@ public class BaditTests
 
     private static (float, float, float, float, float, string) Settings(GameObject model, string name)
     {
-        DynamicBone dynamicBone = Bone(model, name).gameObject.GetComponent<DynamicBone>();
-        Assert.Same(Bone(model, name), dynamicBone.m_Root);
+        DynamicBone dynamicBone = Host.Bone(model, name).gameObject.GetComponent<DynamicBone>();
+        Assert.Same(Host.Bone(model, name), dynamicBone.m_Root);
         return (dynamicBone.m_Damping, dynamicBone.m_Elasticity, dynamicBone.m_Stiffness, dynamicBone.m_Inert, dynamicBone.m_Radius,
             string.Join(" ", dynamicBone.m_Colliders.Select(collider => collider.name)));
     }
