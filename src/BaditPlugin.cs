@@ -174,27 +174,27 @@ namespace Badit
 
         private static void AddBandit2BodyBaditSkinSkin()
         {
-            string skinlessBodyName = "Bandit2Body";
+            string bodyName = "Bandit2Body";
 
             string skinName = "BaditSkin";
 
             try
             {
-                GameObject skinlessPrefab = BodyCatalog.FindBodyPrefab(skinlessBodyName);
+                GameObject bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName);
 
-                if (!skinlessPrefab)
+                if (!bodyPrefab)
                 {
                     InstanceLogger.LogWarning("Failed to add \"" + skinName + "\" skin because \"" +
-                        skinlessBodyName + "\" doesn't exist");
+                        bodyName + "\" doesn't exist");
 
                     return;
                 }
 
-                ModelLocator modelLocator = skinlessPrefab.GetComponent<ModelLocator>();
+                ModelLocator modelLocator = bodyPrefab.GetComponent<ModelLocator>();
 
                 if (!modelLocator)
                 {
-                    InstanceLogger.LogWarning("Failed to add \"" + skinName + "\" skin to \"" + skinlessBodyName + 
+                    InstanceLogger.LogWarning("Failed to add \"" + skinName + "\" skin to \"" + bodyName + 
                         "\" because it doesn't have \"ModelLocator\" component");
 
                     return;
@@ -208,7 +208,7 @@ namespace Badit
 
                 if (!skinController)
                 {
-                    InstanceLogger.LogWarning("Failed to add \"" + skinName + "\" skin to \"" + skinlessBodyName +
+                    InstanceLogger.LogWarning("Failed to add \"" + skinName + "\" skin to \"" + bodyName +
                         "\" because it doesn't have \"ModelSkinController\" component");
 
                     return;
@@ -303,13 +303,13 @@ namespace Badit
                 skinController.skins[skinController.skins.Length - 1] = skin;
 
                 // Add new skindef to bodyCatalog
-                BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(skinlessPrefab)] = skinController.skins;
+                BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(bodyPrefab)] = skinController.skins;
 
-                Bandit2BodyBaditSkinSkinAdded(skin, skinlessPrefab);
+                Bandit2BodyBaditSkinSkinAdded(skin, bodyPrefab);
             }
             catch (FieldException e)
             {
-                InstanceLogger.LogWarning("Failed to add \"" + skinName + "\" skin to \"" + skinlessBodyName + "\"");
+                InstanceLogger.LogWarning("Failed to add \"" + skinName + "\" skin to \"" + bodyName + "\"");
                 InstanceLogger.LogWarning("Field causing issue: " + e.Message);
                 // The inner exception holds the original error and stack, and the message holds
                 // only the field label.
@@ -317,7 +317,7 @@ namespace Badit
             }
             catch (Exception e)
             {
-                InstanceLogger.LogWarning("Failed to add \"" + skinName + "\" skin to \"" + skinlessBodyName + "\"");
+                InstanceLogger.LogWarning("Failed to add \"" + skinName + "\" skin to \"" + bodyName + "\"");
                 InstanceLogger.LogError(e);
             }
         }
